@@ -40,7 +40,7 @@ public class DestructablePointer : MonoBehaviour
 	{
 		this.isHidden = false;
 		foreach (GameObject obj in segments) {
-			obj.renderer.enabled = false;
+			obj.renderer.enabled = true;
 		}
 		this.scaler.animation.Play ();
 
@@ -53,7 +53,7 @@ public class DestructablePointer : MonoBehaviour
 	{
 		this.isHidden = true;
 		foreach (GameObject obj in segments) {
-			obj.renderer.enabled = true;
+			obj.renderer.enabled = false;
 		}
 		this.scaler.animation.Stop ();
 	}

@@ -75,7 +75,7 @@ public class Enemy : Targetable {
         encodedNetworkID += (char)((this.networkID >> 24) & 255);
     }
 
-    public void GenerateNetworkID(){
+    public override void GenerateNetworkID(){
         NextEnemyID++;
         networkID = CCNet.networkID + NextEnemyID % 99999;
         EncodeNetworkID();
@@ -86,7 +86,7 @@ public class Enemy : Targetable {
         EncodeNetworkID();
     }
 
-    public void SetNetworkID(string newEncodedNetworkID) {
+    public override void SetNetworkID(string newEncodedNetworkID) {
         encodedNetworkID = newEncodedNetworkID;
         networkID = encodedNetworkID[0];
         networkID += encodedNetworkID[1] << 8;

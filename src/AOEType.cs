@@ -1,0 +1,5 @@
+public enum AOEType {
+	Explosion,
+	Projectile,
+	Heal
+}

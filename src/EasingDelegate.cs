@@ -1,0 +1,1 @@
+public delegate float EasingDelegate(float t);

@@ -1,0 +1,3 @@
+using System.Net;
+
+public delegate void MessageListener(byte[] data, IPEndPoint remoteEndPoint);

@@ -1,0 +1,6 @@
+public enum WeaponType {
+	NoWeapon,
+	Staff,
+	Wand,
+	Sword
+}

@@ -1,0 +1,200 @@
+// Stands in for Unity 4's asset-side classes without art or sound: Animation (placeholder clips with a length),
+// audio (printed), Resources (JSON text beside the program), Mesh and renderers (data only), legacy Network.player.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine
+{
+	public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
+
+	public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+
+	public sealed class AnimationClip : Object
+	{
+		public float length;
+		public WrapMode wrapMode;
+	}
+
+	public sealed class AnimationState
+	{
+		public string name;
+		public AnimationClip clip;
+		public WrapMode wrapMode;
+		public float length => clip.length;
+	}
+
+	public sealed class Animation : Behaviour
+	{
+		public AnimationClip clip;
+		List<AnimationState> states = new List<AnimationState>();
+		WrapMode mode;
+		[NonSerialized] AnimationState playing;
+		[NonSerialized] float startedAt;
+
+		// Like Unity, setting it sets every state's wrap mode.
+		public WrapMode wrapMode {
+			get { return mode; }
+			set {
+				mode = value;
+				foreach (AnimationState s in states) s.wrapMode = value;
+			}
+		}
+
+		public AnimationState this[string name] => states.Find(s => s.name == name);
+
+		public void AddClip(AnimationClip clip, string name)
+		{
+			if (clip == null) throw new ArgumentNullException("clip");
+			states.RemoveAll(s => s.name == name);
+			states.Add(new AnimationState { name = name, clip = clip, wrapMode = clip.wrapMode != WrapMode.Default ? clip.wrapMode : mode });
+		}
+
+		public bool Play()
+		{
+			if (clip == null) return false;
+			AnimationState state = states.Find(s => s.clip == clip);
+			if (state == null) {
+				AddClip(clip, clip.name);
+				state = this[clip.name];
+			}
+			playing = state;
+			startedAt = Time.time;
+			return true;
+		}
+
+		public bool Play(string name)
+		{
+			AnimationState state = this[name];
+			if (state == null) return false;
+			playing = state;
+			startedAt = Time.time;
+			return true;
+		}
+
+		// There are no poses to blend: the fade plays the state at once.
+		public void CrossFade(string name, float fadeLength = 0.3f) { Play(name); }
+
+		public void Stop() { playing = null; }
+
+		// Loop, PingPong and ClampForever play on; any other mode ends after the clip's length.
+		public bool isPlaying {
+			get {
+				if (playing == null) return false;
+				WrapMode m = playing.wrapMode;
+				return m == WrapMode.Loop || m == WrapMode.PingPong || m == WrapMode.ClampForever || Time.time - startedAt < playing.length;
+			}
+		}
+	}
+
+	public sealed class AudioClip : Object
+	{
+		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+		{
+			return new AudioClip { name = name };
+		}
+	}
+
+	public sealed class AudioSource : Behaviour
+	{
+		// No sound device: playing prints the clip's name.
+		public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1) { Debug.Log("audio: " + clip.name); }
+	}
+
+	public sealed class TextAsset : Object
+	{
+		public string text { get; internal set; }
+	}
+
+	public static class Resources
+	{
+		// <program folder>/Resources/<path>.json as a TextAsset, or null.
+		public static Object Load(string path)
+		{
+			string file = Path.Combine(AppContext.BaseDirectory, "Resources", path + ".json");
+			return File.Exists(file) ? new TextAsset { name = Path.GetFileName(path), text = File.ReadAllText(file) } : null;
+		}
+	}
+
+	public sealed class Mesh : Object
+	{
+		public Vector3[] vertices = new Vector3[0];
+		public Color32[] colors32 = new Color32[0];
+
+		internal Mesh Copy() { return new Mesh { name = name, vertices = (Vector3[])vertices.Clone(), colors32 = (Color32[])colors32.Clone() }; }
+
+		// Joins the meshes, each moved by its instance's matrix; vertices without a colour get white.
+		public void CombineMeshes(CombineInstance[] combine)
+		{
+			List<Vector3> v = new List<Vector3>();
+			List<Color32> c = new List<Color32>();
+			foreach (CombineInstance ci in combine) {
+				if (ci.mesh == null) continue;
+				for (int i = 0; i < ci.mesh.vertices.Length; i++) {
+					v.Add(ci.transform.MultiplyPoint(ci.mesh.vertices[i]));
+					c.Add(i < ci.mesh.colors32.Length ? ci.mesh.colors32[i] : new Color32(255, 255, 255, 255));
+				}
+			}
+			vertices = v.ToArray();
+			colors32 = c.ToArray();
+		}
+	}
+
+	public struct CombineInstance
+	{
+		public Mesh mesh;
+		public Matrix4x4 transform;
+	}
+
+	public sealed class MeshFilter : Component
+	{
+		public Mesh sharedMesh;
+		[NonSerialized] bool own;
+
+		// Like Unity: the first read gives this filter its own copy of a shared mesh (or a new one).
+		public Mesh mesh {
+			get {
+				if (sharedMesh == null) sharedMesh = new Mesh();
+				else if (!own) sharedMesh = sharedMesh.Copy();
+				own = true;
+				return sharedMesh;
+			}
+			set {
+				sharedMesh = value;
+				own = true;
+			}
+		}
+	}
+
+	public class Renderer : Component
+	{
+		public bool enabled = true;
+	}
+
+	public sealed class MeshRenderer : Renderer { }
+
+	public static class StaticBatchingUtility
+	{
+		// Nothing is drawn, so batching is only the static mark on each object.
+		public static void Combine(GameObject[] gos, GameObject staticBatchRoot)
+		{
+			foreach (GameObject go in gos) go.isStatic = true;
+		}
+	}
+
+	public struct NetworkPlayer
+	{
+		// CANDYCAVE_IP, or 127.0.0.1.
+		public string ipAddress {
+			get {
+				string ip = Environment.GetEnvironmentVariable("CANDYCAVE_IP");
+				return string.IsNullOrEmpty(ip) ? "127.0.0.1" : ip;
+			}
+		}
+	}
+
+	public static class Network
+	{
+		public static NetworkPlayer player => new NetworkPlayer();
+	}
+}
