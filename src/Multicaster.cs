@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using MsgPack;
 
 public class Multicaster : MonoBehaviour
@@ -66,8 +67,8 @@ public class Multicaster : MonoBehaviour
             sendClient.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0);
             sendClient.MulticastLoopback = true;
 
-            ReceiveLoop(listenClient);
-            ReceiveLoop(sendClient);
+            _ = ReceiveLoop(listenClient);
+            _ = ReceiveLoop(sendClient);
         }
         if (!hasSession)
         {
@@ -102,7 +103,7 @@ public class Multicaster : MonoBehaviour
         Disconnect();
     }
 
-    private async void ReceiveLoop(UdpClient client)
+    private async Task ReceiveLoop(UdpClient client)
     {
         while (client == listenClient || client == sendClient)
         {
