@@ -111,13 +111,14 @@ public class CandyCave : MonoBehaviour
     {
         if (instance == this)
         {
-            if (CandyCaveNet.instance != null)
-            {
-                CandyCaveNet.instance.OnQuit();
-            }
+            // Garden says "disconnect" while the network is still up.
             if (Garden.instance != null)
             {
                 Garden.instance.OnQuit();
+            }
+            if (CandyCaveNet.instance != null)
+            {
+                CandyCaveNet.instance.OnQuit();
             }
         }
     }
@@ -128,13 +129,13 @@ public class CandyCave : MonoBehaviour
         {
             if (paused)
             {
-                if (CandyCaveNet.instance != null)
-                {
-                    CandyCaveNet.instance.OnPause();
-                }
                 if (Garden.instance != null)
                 {
                     Garden.instance.OnPause();
+                }
+                if (CandyCaveNet.instance != null)
+                {
+                    CandyCaveNet.instance.OnPause();
                 }
             }
             else

@@ -25,6 +25,7 @@ public class Multicaster : MonoBehaviour
     private MessageListener listener;
     private Action<Map> onSessionResponse;
     private Action<Map> onGroupResponse;
+    private Action<Map> onLocalGroupResponse;
 
     private Dictionary<int, IPEndPoint> peers = new Dictionary<int, IPEndPoint>();
     private HashSet<int> remotePeers = new HashSet<int>();
@@ -229,10 +230,10 @@ public class Multicaster : MonoBehaviour
 
     public void JoinMatchMakerGroup(string groupID, Action<Map> callback)
     {
-        onGroupResponse = callback;
         inLocalGroup = groupID == null;
         if (inLocalGroup)
         {
+            onLocalGroupResponse = callback;
             JoinMulticastGroup();
         }
         else if (inMulticastGroup)
@@ -240,6 +241,8 @@ public class Multicaster : MonoBehaviour
             listenClient.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.DropMembership, new MulticastOption(GROUP.Address, localAddress));
             inMulticastGroup = false;
         }
+        //the local join's callback (the session's) greets the members of a named group too
+        onGroupResponse = inLocalGroup ? callback : onLocalGroupResponse + callback;
         int port = ((IPEndPoint)sendClient.Client.LocalEndPoint).Port;
         SendToMatchMaker(new Map { { "mm", "cc" }, { "c", "join" }, { "id", sessionID }, { "group", groupID }, { "p", port }, { "lp", port } });
     }
