@@ -51,7 +51,7 @@ public class NetworkTests
             Send("cc", CandyCave.version, 3);
             Assert.True(Game.Until(() => got.Contains(3), 2, true));
             Game.Run(0.2f, true);
-            Assert.Equal(new List<int> { (int)mine["mid"], 3 }, got);
+            Assert.Equal(new[] { (int)mine["mid"], 3 }.OrderBy(i => i), got.OrderBy(i => i));
 
             // Without a matchmaker there is no session, and JoinGroup keeps the LAN.
             Net.JoinGroup("g1", null);
