@@ -29,10 +29,10 @@ public class WorldTests
     }
 
     // The world's actors as a peer receives them, through the network's encoding.
-    static Dictionary<string, object> Wire()
+    static Msg Wire()
     {
         CandyCaveNet net = CandyCaveNet.instance;
-        return (Dictionary<string, object>)net.DecodeMessage(net.EncodeMessage(new Msg { { "actors", CandyCave.world.GetActors() } }));
+        return (Msg)net.DecodeMessage(net.EncodeMessage(new Msg { { "actors", CandyCave.world.GetActors() } }));
     }
 
     static void Send(string channel, Msg message)
@@ -108,8 +108,8 @@ public class WorldTests
         Assert.True(Game.Until(() => gargoyle.state == Enemy.State.recover, 5));
 
         // A peer missing it builds it from its encoded state.
-        Dictionary<string, object> before = gargoyle.Encode();
-        Dictionary<string, object> wire = Wire();
+        Msg before = gargoyle.Encode();
+        Msg wire = Wire();
         CandyCave.world.DestroyActor(gargoyle);
         CandyCave.world.UpdateActors(wire);
         Enemy copy = CandyCave.world.GetEnemy(gargoyle.GetEncodedNetworkID());
@@ -174,11 +174,11 @@ public class WorldTests
             Assert.True(becomes(true));
         });
         Assert.Contains("audio: gateOpenSound", log);
-        Dictionary<string, object> open = Wire();
+        Msg open = Wire();
         CandyCave.mainPlayer.JumpTo(Vector3.zero);
         Assert.True(becomes(false));
 
-        // A peer follows the authority's state.
+        // A world message with the open state opens it, as on a peer.
         CandyCave.world.UpdateActors(open);
         Assert.True((bool)gate.Encode()["o"]);
         Assert.False(gate.unwalkableArea.collider.enabled);
@@ -196,18 +196,15 @@ public class WorldTests
     [Fact]
     public void CombatChannelsHurtStunExplodeHealCountKillsAndSteal()
     {
-        Player player = null;
-        Enemy target = null, aside = null, gargoyle = null, ghost = null;
         string log = Game.Output(delegate {
             Game.StartCave();
-            player = CandyCave.mainPlayer;
+            Player player = CandyCave.mainPlayer;
             int me = player.networkID;
             player.health = 5;
             Send("AOE", new Msg { { "item", "HP1" }, { "x", 0f }, { "y", 0f }, { "z", 1f }, { "type", (int)AOEType.Heal } });
             Assert.Equal(8, player.health);
 
-            target = Spawn("GummyBear", 0, 2);
-            aside = Spawn("GummyBear", 2, 0);
+            Enemy target = Spawn("GummyBear", 0, 2), aside = Spawn("GummyBear", 2, 0);
             System.Action<float, Msg> attack = (amount, m) => {
                 m["eid"] = target.GetEncodedNetworkID();
                 m["attacker"] = me;
@@ -244,12 +241,12 @@ public class WorldTests
             // A bomb hurts the enemies in its range; the burst's projectiles hurt those in their way.
             Send("explosion", new Msg { { "item", "SA1" }, { "x", 2f }, { "y", 0f }, { "z", 1f }, { "type", (int)AOEType.Explosion } });
             Assert.True(aside.IsDead());
-            gargoyle = Spawn("Gargoyle", -3, 0);
+            Enemy gargoyle = Spawn("Gargoyle", -3, 0);
             Send("explosion", new Msg { { "item", "SA4" }, { "x", -3f }, { "y", 0f }, { "z", -3f }, { "type", (int)AOEType.Projectile } });
             Assert.True(Game.Until(() => Health(gargoyle) == 2, 1));
 
             // A ghost alive keeps what it stole; a dead one lets it drop.
-            ghost = Spawn("Ghost", -10, 10);
+            Enemy ghost = Spawn("Ghost", -10, 10);
             Msg steal = new Msg { { "item", "CO2" }, { "x", -10f }, { "y", 0f }, { "z", 10f }, { "d", new Msg() }, { "pid", me } };
             steal["eid"] = ghost.GetEncodedNetworkID();
             Send("stealresponse", steal);
