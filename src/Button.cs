@@ -2,13 +2,9 @@ using UnityEngine;
 using System.Collections.Generic;
 
 // A floor button, engaged while a player stands in its trigger.
-public class Button : MonoBehaviour, ITransmittable {
+public class Button : LevelActor {
 	bool engaged = false;
 	bool stayed = false;
-
-	//ITransmittable stuff
-	static int buttonID = 0;
-	string encodedNetworkID;
 
 	public bool IsEngaged() {
 		return engaged;
@@ -39,34 +35,17 @@ public class Button : MonoBehaviour, ITransmittable {
 		}
 	}
 
-	public void GenerateNetworkID() {
-		encodedNetworkID = "bt" + CandyCaveNet.GetNetworkID() + "_" + buttonID;
-		buttonID++;
+	protected override string Prefix() {
+		return "bt";
 	}
 
-	public string GetEncodedNetworkID() {
-		return encodedNetworkID;
+	public override Dictionary<string, object> Encode() {
+		Map encoded = EncodePosition(12);
+		encoded.Add("e", engaged);
+		return encoded;
 	}
 
-	public void SetEncodedNetworkID(string newEncodedNetworkID) {
-		encodedNetworkID = newEncodedNetworkID;
-	}
-
-	public Dictionary<string, object> Encode() {
-		return new Map {
-			{"@", 12},
-			{"x", transform.position.x},
-			{"y", transform.position.y},
-			{"z", transform.position.z},
-			{"e", engaged}
-		};
-	}
-
-	public void Decode(Dictionary<string, object> data) {
+	public override void Decode(Dictionary<string, object> data) {
 		engaged = (bool) data["e"];
-	}
-
-	public void RemoveSelf() {
-		Destroy(gameObject);
 	}
 }

@@ -1,12 +1,9 @@
 using UnityEngine;
 using System.Collections.Generic;
 
-public class Chest : MonoBehaviour, ITransmittable {
+public class Chest : LevelActor {
 	ItemCollections drops;
 	bool opened = false;
-
-	static int chestID = 0;
-	string encodedNetworkID;
 
 	public void SetDrops(ItemCollections drops) {
 		this.drops = drops;
@@ -21,34 +18,17 @@ public class Chest : MonoBehaviour, ITransmittable {
 		}
 	}
 
-	public void GenerateNetworkID() {
-		this.encodedNetworkID = "ch" + CandyCaveNet.GetNetworkID() + "_" + chestID;
-		chestID++;
+	protected override string Prefix() {
+		return "ch";
 	}
 
-	public string GetEncodedNetworkID() {
-		return this.encodedNetworkID;
+	public override Dictionary<string, object> Encode() {
+		Map encoded = EncodePosition(4);
+		encoded.Add("d", (int)this.drops);
+		return encoded;
 	}
 
-	public void SetEncodedNetworkID(string newEncodedNetworkID) {
-		this.encodedNetworkID = newEncodedNetworkID;
-	}
-
-	public Dictionary<string, object> Encode() {
-		return new Map {
-			{"@", 4},
-			{"x", this.transform.position.x},
-			{"y", this.transform.position.y},
-			{"z", this.transform.position.z},
-			{"d", (int)this.drops}
-		};
-	}
-
-	public void Decode(Dictionary<string, object> data) {
+	public override void Decode(Dictionary<string, object> data) {
 		this.drops = (ItemCollections)(int)data["d"];
-	}
-
-	public void RemoveSelf() {
-		Destroy(this.gameObject);
 	}
 }

@@ -3,17 +3,13 @@ using System.Collections;
 using System.Collections.Generic;
 
 // An item lying in the level until the local authority awards it to a player.
-public class InventoryItemObject : MonoBehaviour, ITransmittable {
+public class InventoryItemObject : LevelActor {
 	public string itemID;
 	public Dictionary<string, object> data;
 	public int ownerNetworkID;
 
 	int awardee = 0; // networkID of the remote player it was awarded to
 	bool awarded = false;
-
-	//ITransmittable stuff
-	static int itemObjectID = 0;
-	string encodedNetworkID;
 
 	InventoryItem CreateItem() {
 		InventoryItem item = new InventoryItem(itemID);
@@ -45,33 +41,20 @@ public class InventoryItemObject : MonoBehaviour, ITransmittable {
 		CandyCave.world.DestroyActor(this);
 	}
 
-	public void GenerateNetworkID() {
-		encodedNetworkID = "io" + CandyCaveNet.GetNetworkID() + "_" + itemObjectID;
-		itemObjectID++;
+	protected override string Prefix() {
+		return "io";
 	}
 
-	public string GetEncodedNetworkID() {
-		return encodedNetworkID;
+	public override Dictionary<string, object> Encode() {
+		Map encoded = EncodePosition(3);
+		encoded.Add("i", itemID);
+		encoded.Add("d", this.data);
+		encoded.Add("o", ownerNetworkID);
+		encoded.Add("a", awardee);
+		return encoded;
 	}
 
-	public void SetEncodedNetworkID(string newEncodedNetworkID) {
-		encodedNetworkID = newEncodedNetworkID;
-	}
-
-	public Dictionary<string, object> Encode() {
-		return new Map {
-			{"@", 3},
-			{"x", transform.position.x},
-			{"y", transform.position.y},
-			{"z", transform.position.z},
-			{"i", itemID},
-			{"d", data},
-			{"o", ownerNetworkID},
-			{"a", awardee}
-		};
-	}
-
-	public void Decode(Dictionary<string, object> data) {
+	public override void Decode(Dictionary<string, object> data) {
 		itemID = (string) data["i"];
 		this.data = (Dictionary<string, object>) data["d"];
 		ownerNetworkID = (int) data["o"];
@@ -81,9 +64,5 @@ public class InventoryItemObject : MonoBehaviour, ITransmittable {
 			awarded = true;
 			CandyCave.PickupItem(CreateItem());
 		}
-	}
-
-	public void RemoveSelf() {
-		Destroy(gameObject);
 	}
 }

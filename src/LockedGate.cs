@@ -2,12 +2,8 @@ using UnityEngine;
 using System.Collections.Generic;
 
 // A gate that blocks the way until it is opened, then stays open.
-public class LockedGate : MonoBehaviour, ITransmittable {
+public class LockedGate : LevelActor {
 	bool open = false;
-
-	//ITransmittable stuff
-	static int gateID = 0;
-	string encodedNetworkID;
 
 	public void Open() {
 		if (!open) {
@@ -16,34 +12,17 @@ public class LockedGate : MonoBehaviour, ITransmittable {
 		}
 	}
 
-	public void GenerateNetworkID() {
-		encodedNetworkID = "lg" + CandyCaveNet.GetNetworkID() + "_" + gateID;
-		gateID++;
+	protected override string Prefix() {
+		return "lg";
 	}
 
-	public string GetEncodedNetworkID() {
-		return encodedNetworkID;
+	public override Dictionary<string, object> Encode() {
+		Map encoded = EncodePosition(14);
+		encoded.Add("o", open);
+		return encoded;
 	}
 
-	public void SetEncodedNetworkID(string newEncodedNetworkID) {
-		encodedNetworkID = newEncodedNetworkID;
-	}
-
-	public Dictionary<string, object> Encode() {
-		return new Map {
-			{"@", 14},
-			{"x", transform.position.x},
-			{"y", transform.position.y},
-			{"z", transform.position.z},
-			{"o", open}
-		};
-	}
-
-	public void Decode(Dictionary<string, object> data) {
+	public override void Decode(Dictionary<string, object> data) {
 		if ((bool) data["o"]) Open();
-	}
-
-	public void RemoveSelf() {
-		Destroy(gameObject);
 	}
 }

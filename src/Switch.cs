@@ -2,12 +2,8 @@ using UnityEngine;
 using System.Collections.Generic;
 
 // A switch that, once engaged, stays engaged (it opens its ButtonGate for good).
-public class Switch : MonoBehaviour, ITransmittable {
+public class Switch : LevelActor {
 	bool engaged = false;
-
-	//ITransmittable stuff
-	static int switchID = 0;
-	string encodedNetworkID;
 
 	public bool IsEngaged() {
 		return engaged;
@@ -17,34 +13,17 @@ public class Switch : MonoBehaviour, ITransmittable {
 		engaged = true;
 	}
 
-	public void GenerateNetworkID() {
-		encodedNetworkID = "sw" + CandyCaveNet.GetNetworkID() + "_" + switchID;
-		switchID++;
+	protected override string Prefix() {
+		return "sw";
 	}
 
-	public string GetEncodedNetworkID() {
-		return encodedNetworkID;
+	public override Dictionary<string, object> Encode() {
+		Map encoded = EncodePosition(11);
+		encoded.Add("e", engaged);
+		return encoded;
 	}
 
-	public void SetEncodedNetworkID(string newEncodedNetworkID) {
-		encodedNetworkID = newEncodedNetworkID;
-	}
-
-	public Dictionary<string, object> Encode() {
-		return new Map {
-			{"@", 11},
-			{"x", transform.position.x},
-			{"y", transform.position.y},
-			{"z", transform.position.z},
-			{"e", engaged}
-		};
-	}
-
-	public void Decode(Dictionary<string, object> data) {
+	public override void Decode(Dictionary<string, object> data) {
 		if ((bool) data["e"]) Engage();
-	}
-
-	public void RemoveSelf() {
-		Destroy(gameObject);
 	}
 }
