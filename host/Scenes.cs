@@ -49,7 +49,7 @@ public static class Scenes
     }
 
     // A player: a root tagged "Player" with a collider and Player, a body child, and a stench trigger child.
-    public static GameObject BuildPlayer(bool active)
+    static GameObject BuildPlayer(bool active)
     {
         GameObject root = new GameObject("Player");
         root.SetActive(false);

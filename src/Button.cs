@@ -29,12 +29,6 @@ public class Button : LevelActor {
 		}
 	}
 
-	void OnTriggerExit(Collider c) {
-		if (c.gameObject.CompareTag("Player")) {
-			engaged = false;
-		}
-	}
-
 	protected override string Prefix() {
 		return "bt";
 	}

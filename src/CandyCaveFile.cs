@@ -34,12 +34,7 @@ public static class CandyCaveFile
         }
         try
         {
-            List<Dictionary<string, object>> entries = new List<Dictionary<string, object>>();
-            foreach (object entry in (List<object>)new BoxingPacker().Unpack(Convert.FromHexString(text.Trim())))
-            {
-                entries.Add((Dictionary<string, object>)entry);
-            }
-            return entries;
+            return ((List<object>)new BoxingPacker().Unpack(Convert.FromHexString(text.Trim()))).ConvertAll(entry => (Dictionary<string, object>)entry);
         }
         catch (Exception e)
         {

@@ -24,12 +24,12 @@ public class GUIElement : MonoBehaviour {
 	public Color textColor = Color.white;
 	public TextAnchor textAnchor = TextAnchor.MiddleCenter;
 	public float fill;
+	public string text;
 
 	public Vector2 fixedPosition { get; private set; }
 
 	GUIElement parent;
 	GameObject worldAnchor;
-	string textValue;
 	bool toggleState;
 	Tween moveTween, scaleTween;
 
@@ -99,13 +99,8 @@ public class GUIElement : MonoBehaviour {
 	}
 
 	bool Hits(Vector2 tap) {
-		if (this.hidden || this.passthrough) {
+		if (this.hidden || this.passthrough || !this.gameObject.activeInHierarchy) {
 			return false;
-		}
-		for (GUIElement e = this; e != null; e = e.parent) {
-			if (!e.gameObject.activeSelf) {
-				return false;
-			}
 		}
 		float s = this.worldScale;
 		Vector2 c = this.position;
@@ -130,16 +125,11 @@ public class GUIElement : MonoBehaviour {
 	}
 
 	public float fixedWidth {
-		get { return this.textValue != null ? this.textValue.Length * CHAR_WIDTH : this.width; }
+		get { return this.text != null ? this.text.Length * CHAR_WIDTH : this.width; }
 	}
 
 	public float fixedHeight {
-		get { return this.textValue != null ? LINE_HEIGHT : this.height; }
-	}
-
-	public string text {
-		get { return this.textValue; }
-		set { this.textValue = value; }
+		get { return this.text != null ? LINE_HEIGHT : this.height; }
 	}
 
 	public void SetText(string text) {

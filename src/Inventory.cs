@@ -36,15 +36,7 @@ public class Inventory
 
     public void RemoveOrDecrement(string id, int count)
     {
-        RemoveOrDecrement(Find(id), count);
-    }
-
-    public void RemoveOrDecrement(InventoryItem item, int count)
-    {
-        if (item != null && !items.Contains(item))
-        {
-            item = Find(item.id);
-        }
+        InventoryItem item = Find(id);
         if (item == null)
         {
             return;
@@ -53,6 +45,14 @@ public class Inventory
         if (item.count <= 0)
         {
             items.Remove(item);
+        }
+    }
+
+    public void RemoveOrDecrement(InventoryItem item, int count)
+    {
+        if (item != null)
+        {
+            RemoveOrDecrement(item.id, count);
         }
     }
 }

@@ -5,11 +5,6 @@ public class RecipeBook
 {
     public Dictionary<string, int> timesUsed = new Dictionary<string, int>();
 
-    public RecipeBook()
-    {
-        Recipe.LoadRecipeLookup();
-    }
-
     public void UseRecipe(string recipeID)
     {
         int used;

@@ -82,7 +82,7 @@ public class World : MonoBehaviour {
 	}
 
 	public Enemy GetEnemy(string encodedNetworkID) {
-		return encodedNetworkID == null ? null : this.enemyLookup[encodedNetworkID] as Enemy;
+		return this.GetActor<Enemy>(encodedNetworkID);
 	}
 
 	public Dictionary<string, object> GetActors() {
@@ -151,17 +151,16 @@ public class World : MonoBehaviour {
 	}
 
 	public Transform SpawnChest(Vector3 position, Quaternion rotation, string prefabName) {
-		Chest chest = this.Prepare<Chest>(prefabName, position, 0, new Vector3(1.5F, 1, 1.5F), true);
-		chest.transform.rotation = rotation;
-		return this.Register(chest, null).transform;
+		Transform chest = ((Chest)this.BuildFixture(4, position, null)).transform;
+		chest.rotation = rotation;
+		return chest;
 	}
 
 	public void SpawnItem(Vector3 position, string itemID, Dictionary<string, object> data, int ownerNetworkID) {
-		InventoryItemObject item = this.Prepare<InventoryItemObject>(itemID, position, 0, Vector3.one, true);
+		InventoryItemObject item = (InventoryItemObject)this.BuildFixture(3, position, null);
 		item.itemID = itemID;
 		item.data = data;
 		item.ownerNetworkID = ownerNetworkID;
-		this.Register(item, null);
 	}
 
 	public void SpawnEnemy(Vector3 position, string enemyName, Object spawner, bool generateId, float range) {

@@ -45,16 +45,6 @@ namespace MsgPack
 					Write(ref writer, e.Value);
 				}
 			}
-			else if (o is IDictionary<string, object>)
-			{
-				IDictionary<string, object> map = (IDictionary<string, object>)o;
-				writer.WriteMapHeader(map.Count);
-				foreach (KeyValuePair<string, object> e in map)
-				{
-					writer.Write(e.Key);
-					Write(ref writer, e.Value);
-				}
-			}
 			else if (o is IList)
 			{
 				IList list = (IList)o;
