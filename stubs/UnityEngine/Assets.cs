@@ -6,9 +6,9 @@ using System.IO;
 
 namespace UnityEngine
 {
-	public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
+	public enum WrapMode { Default, Once, Loop }
 
-	public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+	public enum TextAnchor { MiddleLeft, MiddleCenter, LowerLeft }
 
 	public sealed class AnimationClip : Object
 	{
@@ -53,14 +53,8 @@ namespace UnityEngine
 		public bool Play()
 		{
 			if (clip == null) return false;
-			AnimationState state = states.Find(s => s.clip == clip);
-			if (state == null) {
-				AddClip(clip, clip.name);
-				state = this[clip.name];
-			}
-			playing = state;
-			startedAt = Time.time;
-			return true;
+			if (!states.Exists(s => s.clip == clip)) AddClip(clip, clip.name);
+			return Play(states.Find(s => s.clip == clip).name);
 		}
 
 		public bool Play(string name)
@@ -73,18 +67,12 @@ namespace UnityEngine
 		}
 
 		// There are no poses to blend: the fade plays the state at once.
-		public void CrossFade(string name, float fadeLength = 0.3f) { Play(name); }
+		public void CrossFade(string name, float fadeLength) { Play(name); }
 
 		public void Stop() { playing = null; }
 
-		// Loop, PingPong and ClampForever play on; any other mode ends after the clip's length.
-		public bool isPlaying {
-			get {
-				if (playing == null) return false;
-				WrapMode m = playing.wrapMode;
-				return m == WrapMode.Loop || m == WrapMode.PingPong || m == WrapMode.ClampForever || Time.time - startedAt < playing.length;
-			}
-		}
+		// Loop plays on; any other mode ends after the clip's length.
+		public bool isPlaying => playing != null && (playing.wrapMode == WrapMode.Loop || Time.time - startedAt < playing.length);
 	}
 
 	public sealed class AudioClip : Object
@@ -98,7 +86,7 @@ namespace UnityEngine
 	public sealed class AudioSource : Behaviour
 	{
 		// No sound device: playing prints the clip's name.
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1) { Debug.Log("audio: " + clip.name); }
+		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { Debug.Log("audio: " + clip.name); }
 	}
 
 	public sealed class TextAsset : Object

@@ -14,21 +14,22 @@ namespace UnityEngine
 	{
 		internal const float FixedStep = 0.02f;
 		internal static readonly List<GameObject> objects = new List<GameObject>();
+		internal static readonly List<Object> doomed = new List<Object>();
 		internal static readonly Stopwatch clock = Stopwatch.StartNew();
 		internal static double time, fixedTime;
 		internal static float deltaTime;
-		internal static int frameCount, loadedLevel;
-		internal static bool inFixed, mouseDown, mouseUp, mouseHeld;
+		internal static int frameCount;
+		internal static bool inFixed, mouseUp;
 		internal static Vector3 mousePosition;
 
 		static readonly Dictionary<int, Action> scenes = new Dictionary<int, Action>();
-		static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
+		static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 		static readonly List<Routine> routines = new List<Routine>();
-		static readonly List<KeyValuePair<Object, double>> doomed = new List<KeyValuePair<Object, double>>();
 		static readonly Queue<Action> posted = new Queue<Action>();
 		static readonly Queue<Vector2> taps = new Queue<Vector2>();
 		static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
-		static bool releaseNext, quit;
+		internal static bool releaseNext;
+		static bool quit;
 		static int pendingLevel = -1;
 		static AsyncOperation pendingOp;
 
@@ -45,10 +46,10 @@ namespace UnityEngine
 				posted.Clear();
 				taps.Clear();
 			}
-			mouseDown = mouseUp = mouseHeld = releaseNext = quit = inFixed = false;
+			mouseUp = releaseNext = quit = inFixed = false;
 			LoadLevel(-1, null);
 			time = fixedTime = deltaTime = 0;
-			frameCount = loadedLevel = 0;
+			frameCount = 0;
 		}
 
 		public static void Start(int scene) { Load(scene, false); }
@@ -88,14 +89,11 @@ namespace UnityEngine
 			lock (posted) {
 				actions = posted.ToArray();
 				posted.Clear();
-				mouseDown = mouseUp = false;
+				mouseUp = releaseNext;
+				releaseNext = !mouseUp && taps.Count > 0;
 				if (releaseNext) {
-					mouseUp = true;
-					mouseHeld = releaseNext = false;
-				} else if (taps.Count > 0) {
 					Vector2 tap = taps.Dequeue();
 					mousePosition = new Vector3(tap.x * Screen.width, tap.y * Screen.height, 0);
-					mouseDown = mouseHeld = releaseNext = true;
 				}
 			}
 			foreach (Action a in actions) {
@@ -112,9 +110,8 @@ namespace UnityEngine
 			RunStarts();
 			Broadcast("Update", true);
 			foreach (Routine r in routines.ToArray()) {
-				if (r.done) continue;
-				if (r.owner.destroyed || !r.owner.gameObject.activeInHierarchy) r.Stop();
-				else if (r.frame != frameCount && r.Ready()) r.Advance();
+				if (r.owner.destroyed || !r.owner.gameObject.activeInHierarchy) r.done = true;
+				else if (!r.done && r.frame != frameCount && time >= r.until) r.Advance();
 			}
 			routines.RemoveAll(r => r.done);
 			Broadcast("LateUpdate", true);
@@ -123,14 +120,15 @@ namespace UnityEngine
 
 		static void EndOfFrame()
 		{
-			foreach (KeyValuePair<Object, double> d in doomed.ToArray()) if (d.Value <= time) DestroyNow(d.Key);
-			doomed.RemoveAll(d => d.Value <= time);
+			Object[] due = doomed.ToArray();
+			doomed.Clear();
+			foreach (Object o in due) DestroyNow(o);
 			if (pendingLevel < 0) return;
 			int level = pendingLevel;
 			AsyncOperation op = pendingOp;
 			LoadLevel(-1, null);
 			Load(level, true);
-			if (op != null) op.isDone = true;
+			if (op != null) op.done = true;
 		}
 
 		internal static void LoadLevel(int level, AsyncOperation op)
@@ -149,7 +147,6 @@ namespace UnityEngine
 				else Kill(go);
 			}
 			objects.RemoveAll(g => g.destroyed);
-			loadedLevel = level;
 			Action build;
 			if (scenes.TryGetValue(level, out build)) {
 				try { build(); } catch (Exception e) { Debug.LogError(e); }
@@ -167,8 +164,6 @@ namespace UnityEngine
 			into.AddRange(go.GetComponents<MonoBehaviour>());
 			foreach (Transform child in go.transform.children) Tree(child.gameObject, into);
 		}
-
-		internal static void Destroy(Object o, float t) { doomed.Add(new KeyValuePair<Object, double>(o, time + t)); }
 
 		internal static void DestroyNow(Object o)
 		{
@@ -248,7 +243,7 @@ namespace UnityEngine
 		// Finds a message by name at any access level, base classes included; errors are logged like Unity's.
 		internal static object Send(MonoBehaviour b, string name, params object[] args)
 		{
-			string key = b.GetType().FullName + "." + name;
+			(Type, string) key = (b.GetType(), name);
 			MethodInfo method;
 			if (!messages.TryGetValue(key, out method)) {
 				for (Type t = b.GetType(); method == null && t != typeof(MonoBehaviour); t = t.BaseType) {
@@ -298,83 +293,39 @@ namespace UnityEngine
 			foreach (MonoBehaviour m in b.gameObject.GetComponents<MonoBehaviour>()) if (Alive(m)) Send(m, message, a);
 		}
 
-		internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator e)
+		internal static void StartRoutine(MonoBehaviour owner, IEnumerator e)
 		{
-			Routine r = new Routine(owner, e);
+			Routine r = new Routine { owner = owner, e = e };
 			routines.Add(r);
 			r.Advance();
-			return r.handle;
 		}
 
-		internal static void StopRoutines(MonoBehaviour owner)
-		{
-			foreach (Routine r in routines) if (ReferenceEquals(r.owner, owner)) r.Stop();
-		}
-
+		// yield return null (or any other value) waits a frame, WaitForSeconds game time.
 		sealed class Routine
 		{
-			internal readonly MonoBehaviour owner;
-			internal readonly Coroutine handle = new Coroutine();
+			internal MonoBehaviour owner;
+			internal IEnumerator e;
+			internal bool done;
 			internal int frame;
-			readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-			object wait;
-			double until;
+			internal double until;
 
-			internal Routine(MonoBehaviour owner, IEnumerator e)
-			{
-				this.owner = owner;
-				stack.Push(e);
-			}
-
-			internal bool done => handle.done;
-
-			internal bool Ready() => wait is Coroutine c ? c.done : wait is AsyncOperation op ? op.isDone : time >= until;
-
-			// Runs to the next yield: null or other values wait a frame, WaitForSeconds game time,
-			// a Coroutine or AsyncOperation until done; a yielded IEnumerator runs nested.
 			internal void Advance()
 			{
-				wait = null;
-				until = 0;
 				frame = frameCount;
-				while (stack.Count > 0 && !done) {
-					IEnumerator top = stack.Peek();
-					bool more;
-					try {
-						more = top.MoveNext();
-					} catch (Exception e) {
-						Debug.LogError(e);
-						break;
-					}
-					if (done) return;
-					if (!more) {
-						stack.Pop();
-						continue;
-					}
-					object y = top.Current;
-					if (y is IEnumerator inner) {
-						stack.Push(inner);
-					} else if (!(y is Coroutine c && c.done)) {
-						if (y is WaitForSeconds w) until = time + w.seconds;
-						else wait = y;
-						return;
-					}
+				try {
+					done = !e.MoveNext();
+				} catch (Exception ex) {
+					Debug.LogError(ex);
+					done = true;
 				}
-				Stop();
-			}
-
-			internal void Stop()
-			{
-				handle.done = true;
-				stack.Clear();
+				until = !done && e.Current is WaitForSeconds w ? time + w.seconds : 0;
 			}
 		}
 
 		// Instantiate: clones the hierarchy, copies what Unity serializes, remaps references into the original to the clones.
-		internal static Object Clone(Object original, Vector3? position, Quaternion rotation)
+		internal static Object Clone(Object original, Vector3 position, Quaternion rotation)
 		{
-			GameObject src = original as GameObject ?? (original as Component)?.gameObject;
-			if (src == null) return original is Mesh m ? m.Copy() : original.ShallowCopy();
+			GameObject src = original as GameObject ?? ((Component)original).gameObject;
 			Dictionary<Object, Object> map = new Dictionary<Object, Object>();
 			GameObject copy = CopyTree(src, null, map);
 			foreach (KeyValuePair<Object, Object> pair in map) {
@@ -384,8 +335,8 @@ namespace UnityEngine
 				if (pair.Key is GameObject g) ((GameObject)pair.Value).active = g.active;
 			}
 			copy.name = src.name + "(Clone)";
-			copy.transform.position = position ?? src.transform.position;
-			copy.transform.rotation = position.HasValue ? rotation : src.transform.rotation;
+			copy.transform.position = position;
+			copy.transform.rotation = rotation;
 			copy.active = true;
 			Wake(copy);
 			return map[original];
@@ -411,7 +362,7 @@ namespace UnityEngine
 				bool engine = t.Assembly == typeof(Engine).Assembly;
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
 					if (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly) continue;
-					if (!engine && (!f.IsPublic && !f.IsDefined(typeof(SerializeField)) || !Serialized(f.FieldType))) continue;
+					if (!engine && (!f.IsPublic || !Serialized(f.FieldType))) continue;
 					f.SetValue(dst, Remap(f.GetValue(src), map));
 				}
 			}
@@ -422,8 +373,7 @@ namespace UnityEngine
 		{
 			if (t.IsValueType || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
 			if (t.IsArray) return Serialized(t.GetElementType());
-			if (t.IsGenericType) return t.GetGenericTypeDefinition() == typeof(List<>) && Serialized(t.GetGenericArguments()[0]);
-			return t.IsClass && t.IsDefined(typeof(SerializableAttribute)) && !typeof(Delegate).IsAssignableFrom(t);
+			return t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Serialized(t.GetGenericArguments()[0]);
 		}
 
 		static object Remap(object v, Dictionary<Object, Object> map)
@@ -447,23 +397,16 @@ namespace UnityEngine
 		}
 	}
 
-	public class YieldInstruction { }
-
-	public sealed class WaitForSeconds : YieldInstruction
+	public sealed class WaitForSeconds
 	{
 		internal readonly float seconds;
 		public WaitForSeconds(float seconds) { this.seconds = seconds; }
 	}
 
-	public sealed class Coroutine : YieldInstruction
+	public sealed class AsyncOperation
 	{
 		internal bool done;
-	}
-
-	public sealed class AsyncOperation : YieldInstruction
-	{
-		public bool isDone { get; internal set; }
-		public float progress => isDone ? 1 : 0;
+		public float progress => done ? 1 : 0;
 	}
 
 	public static class Time
@@ -478,9 +421,8 @@ namespace UnityEngine
 	public static class Input
 	{
 		public static Vector3 mousePosition => Engine.mousePosition;
-		public static bool GetMouseButtonDown(int button) => button == 0 && Engine.mouseDown;
+		public static bool GetMouseButtonDown(int button) => button == 0 && Engine.releaseNext;
 		public static bool GetMouseButtonUp(int button) => button == 0 && Engine.mouseUp;
-		public static bool GetMouseButton(int button) => button == 0 && Engine.mouseHeld;
 	}
 
 	public static class Screen
@@ -489,7 +431,7 @@ namespace UnityEngine
 		public static int height => 768;
 	}
 
-	public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
+	public enum NetworkReachability { ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
 
 	public static class Application
 	{
@@ -503,7 +445,6 @@ namespace UnityEngine
 			}
 		}
 		public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
-		public static int loadedLevel => Engine.loadedLevel;
 		public static void LoadLevel(int index) { Engine.LoadLevel(index, null); }
 		public static AsyncOperation LoadLevelAsync(int index)
 		{
@@ -517,7 +458,6 @@ namespace UnityEngine
 	public static class Debug
 	{
 		public static void Log(object message) { Console.WriteLine(message ?? "Null"); }
-		public static void LogWarning(object message) { Console.WriteLine("Warning: " + (message ?? "Null")); }
 		public static void LogError(object message) { Console.WriteLine("Error: " + (message ?? "Null")); }
 	}
 }

@@ -20,12 +20,9 @@ namespace UnityEngine
 		public override int GetHashCode() => base.GetHashCode();
 		public override string ToString() => name + " (" + GetType().Name + ")";
 
-		public static void Destroy(Object o, float t = 0) { if (o != null) Engine.Destroy(o, t); }
-		public static void DestroyImmediate(Object o) { if (o != null) Engine.DestroyNow(o); }
+		public static void Destroy(Object o) { if (o != null) Engine.doomed.Add(o); }
 
-		public static Object Instantiate(Object original) => Engine.Clone(original, null, Quaternion.identity);
 		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Engine.Clone(original, position, rotation);
-		internal Object ShallowCopy() => (Object)MemberwiseClone();
 
 		public static void DontDestroyOnLoad(Object o)
 		{
@@ -37,11 +34,7 @@ namespace UnityEngine
 		public static T[] FindObjectsOfType<T>()
 		{
 			List<T> found = new List<T>();
-			foreach (GameObject go in Engine.objects) {
-				if (!go.activeInHierarchy) continue;
-				if (go is T g) found.Add(g);
-				foreach (Component c in go.components) if (c is T t) found.Add(t);
-			}
+			foreach (GameObject go in Engine.objects) if (go.activeInHierarchy) found.AddRange(go.GetComponents<T>());
 			return found.ToArray();
 		}
 	}
@@ -55,7 +48,6 @@ namespace UnityEngine
 		public bool isStatic;
 		public Transform transform { get; private set; }
 
-		public GameObject() : this("New Game Object") { }
 		public GameObject(string name)
 		{
 			this.name = name;
@@ -86,13 +78,12 @@ namespace UnityEngine
 		}
 
 		public T GetComponent<T>() { foreach (Component c in components) if (c is T t) return t; return default(T); }
-		public Component GetComponent(Type type) { foreach (Component c in components) if (type.IsInstanceOfType(c)) return c; return null; }
 		public T[] GetComponents<T>() { List<T> l = new List<T>(); foreach (Component c in components) if (c is T t) l.Add(t); return l.ToArray(); }
 		public T GetComponentInChildren<T>()
 		{
 			if (!activeInHierarchy) return default(T);
 			T found = GetComponent<T>();
-			for (int i = 0; found == null && i < transform.childCount; i++) found = transform.GetChild(i).gameObject.GetComponentInChildren<T>();
+			for (int i = 0; found == null && i < transform.children.Count; i++) found = transform.GetChild(i).gameObject.GetComponentInChildren<T>();
 			return found;
 		}
 
@@ -108,12 +99,7 @@ namespace UnityEngine
 		public GameObject gameObject => go;
 		public Transform transform => go.transform;
 		public override string name { get { return go.name; } set { go.name = value; } }
-		public string tag { get { return go.tag; } set { go.tag = value; } }
-		public bool CompareTag(string t) => go.tag == t;
 		public T GetComponent<T>() => go.GetComponent<T>();
-		public Component GetComponent(Type type) => go.GetComponent(type);
-		public T[] GetComponents<T>() => go.GetComponents<T>();
-		public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
 		public Animation animation => go.animation;
 		public Collider collider => go.collider;
 		public Renderer renderer => go.renderer;
@@ -128,12 +114,8 @@ namespace UnityEngine
 	{
 		internal bool awoken, started;
 
-		public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartRoutine(this, routine);
-		public void StopAllCoroutines() { Engine.StopRoutines(this); }
+		public void StartCoroutine(IEnumerator routine) { Engine.StartRoutine(this, routine); }
 	}
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class SerializeField : Attribute { }
 
 	public enum Space { World, Self }
 
@@ -163,10 +145,8 @@ namespace UnityEngine
 			}
 		}
 		internal void Attach(Transform parent) { p = parent; parent?.children.Add(this); }
-		public int childCount => children.Count;
 		public Transform GetChild(int index) => children[index];
 		public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-		public Transform Find(string name) => children.Find(c => c.name == name);
 
 		public Vector3 position {
 			get { return p == null ? localPosition : p.TransformPoint(localPosition); }
@@ -177,9 +157,7 @@ namespace UnityEngine
 			set { localRotation = p == null ? value : Quaternion.Inverse(p.rotation) * value; }
 		}
 		public Vector3 lossyScale => p == null ? localScale : Vector3.Scale(p.lossyScale, localScale);
-		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-		public Vector3 right => rotation * Vector3.right;
-		public Vector3 up => rotation * Vector3.up;
+		public Vector3 eulerAngles => rotation.eulerAngles;
 		public Vector3 forward => rotation * Vector3.forward;
 		public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
 
@@ -190,13 +168,8 @@ namespace UnityEngine
 			return new Vector3(b.x == 0 ? 0 : a.x / b.x, b.y == 0 ? 0 : a.y / b.y, b.z == 0 ? 0 : a.z / b.z);
 		}
 
-		public void Translate(Vector3 v, Space space = Space.Self) { position += space == Space.World ? v : rotation * v; }
-		public void Rotate(Vector3 euler, Space space = Space.Self)
-		{
-			if (space == Space.Self) localRotation = localRotation * Quaternion.Euler(euler);
-			else rotation = Quaternion.Euler(euler) * rotation;
-		}
-		public void Rotate(float x, float y, float z, Space space = Space.Self) { Rotate(new Vector3(x, y, z), space); }
+		public void Translate(Vector3 v, Space space) { position += space == Space.World ? v : rotation * v; }
+		public void Rotate(float x, float y, float z) { localRotation = localRotation * Quaternion.Euler(x, y, z); }
 		public void LookAt(Vector3 target) { if (target != position) rotation = Quaternion.LookRotation(target - position); }
 	}
 }

@@ -9,7 +9,6 @@ namespace UnityEngine
 		public bool enabled = true;
 		public bool isTrigger;
 
-		internal Vector3 World(Vector3 center) => transform.position + Vector3.Scale(transform.lossyScale, center);
 		internal abstract Vector3 Closest(Vector3 p);
 		// Distance along the normalized direction d to the surface (0 when o is inside) and the surface normal there.
 		internal abstract bool Ray(Vector3 o, Vector3 d, out float distance, out Vector3 normal);
@@ -29,7 +28,7 @@ namespace UnityEngine
 		public Vector3 center;
 		public Vector3 size = Vector3.one;
 
-		internal Vector3 Center => World(center);
+		internal Vector3 Center => transform.position + Vector3.Scale(transform.lossyScale, center);
 		internal Vector3 Half {
 			get {
 				Vector3 s = Vector3.Scale(transform.lossyScale, size) / 2;
@@ -78,10 +77,9 @@ namespace UnityEngine
 
 	public sealed class SphereCollider : Collider
 	{
-		public Vector3 center;
 		public float radius = 0.5f;
 
-		internal Vector3 Center => World(center);
+		internal Vector3 Center => transform.position;
 		internal float Radius {
 			get {
 				Vector3 s = transform.lossyScale;
@@ -138,14 +136,14 @@ namespace UnityEngine
 			return found;
 		}
 
-		public static bool Raycast(Vector3 origin, Vector3 direction, float distance = Mathf.Infinity, int layerMask = -1)
+		public static bool Raycast(Vector3 origin, Vector3 direction, float distance, int layerMask)
 		{
 			RaycastHit hit;
 			return Raycast(origin, direction, out hit, distance, layerMask);
 		}
 
 		// The nearest hit within distance.
-		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float distance = Mathf.Infinity, int layerMask = -1)
+		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float distance, int layerMask)
 		{
 			hit = new RaycastHit();
 			Vector3 d = direction.normalized;
@@ -160,9 +158,9 @@ namespace UnityEngine
 			return hit.collider != null;
 		}
 
-		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1)
+		public static Collider[] OverlapSphere(Vector3 position, float radius)
 		{
-			return Active(layerMask).FindAll(c => (c.Closest(position) - position).sqrMagnitude <= radius * radius).ToArray();
+			return Active(-1).FindAll(c => (c.Closest(position) - position).sqrMagnitude <= radius * radius).ToArray();
 		}
 	}
 }
