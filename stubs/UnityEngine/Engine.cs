@@ -126,9 +126,14 @@ namespace UnityEngine
 			if (pendingLevel < 0) return;
 			int level = pendingLevel;
 			AsyncOperation op = pendingOp;
+			// Like Unity's, an async load takes frames: its progress rises to 0.9 before the scene switches.
+			if (op != null && op.progress < 0.9f) {
+				op.progress = Math.Min(op.progress + 0.3f, 0.9f);
+				return;
+			}
 			LoadLevel(-1, null);
 			Load(level, true);
-			if (op != null) op.done = true;
+			if (op != null) op.progress = 1;
 		}
 
 		internal static void LoadLevel(int level, AsyncOperation op)
@@ -196,7 +201,16 @@ namespace UnityEngine
 			c.destroyed = true;
 		}
 
-		static bool Alive(MonoBehaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy;
+		static bool Alive(MonoBehaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy && !Doomed(b);
+
+		// Waiting to be destroyed, itself or an object above it: Unity sends it nothing more.
+		static bool Doomed(MonoBehaviour b)
+		{
+			if (doomed.Count == 0) return false;
+			if (doomed.Contains(b)) return true;
+			for (Transform t = b.transform; t != null; t = t.parent) if (doomed.Contains(t.gameObject)) return true;
+			return false;
+		}
 
 		// Enabled MonoBehaviours of active objects.
 		static List<MonoBehaviour> Live()
@@ -405,8 +419,7 @@ namespace UnityEngine
 
 	public sealed class AsyncOperation
 	{
-		internal bool done;
-		public float progress => done ? 1 : 0;
+		public float progress { get; internal set; }
 	}
 
 	public static class Time

@@ -30,21 +30,15 @@ public class GuiTests
 	public void LoaderBarFollowsTheLoadAndEndsAtOne()
 	{
 		Game.Start(0);
-		// The loader and its bar are kept through the load so its loop can be seen to the end.
-		Object.DontDestroyOnLoad(Object.FindObjectOfType<GameLoader>());
-		GUIElement bar = null;
-		GameObject probe = new GameObject("probe");
-		Object.DontDestroyOnLoad(probe);
-		probe.AddComponent<LateProbe>().late = delegate {
-			if (bar == null) { bar = Find("progress-bar.png"); Object.DontDestroyOnLoad(bar); }
+		// The bar rises over a few frames while the level loads, then the level replaces the loader.
+		List<double> fills = new List<double>();
+		new GameObject("probe").AddComponent<LateProbe>().late = delegate {
+			GUIElement bar = Find("progress-bar.png");
+			if (bar != null) fills.Add(Math.Round(bar.fill, 3));
 		};
-		Engine.Step(1 / 60f);
-		Assert.Equal(0.3f, bar.fill, 3);
-		Engine.Step(1 / 60f);
-		Assert.Equal(1f, bar.fill);
-		bar.fill = 0;
-		Engine.Step(1 / 60f);
-		Assert.Equal(0f, bar.fill);
+		Assert.True(Game.Until(() => Garden.instance != null, 1));
+		Assert.Equal(new[] { 0.3, 0.6, 0.9, 1 }, fills);
+		Assert.Null(Object.FindObjectOfType<GameLoader>());
 	}
 
 	[Fact]
@@ -110,7 +104,8 @@ public class GuiTests
 		Game.Tap(home.homeButton);
 		Game.Run(1);
 		Garden garden = Garden.instance;
-		Game.Tap(home.ok);
+		// The new scene's second CandyCave and CandyCaveNet go without running (no Error line).
+		Assert.DoesNotContain("Error", Game.Output(() => { Game.Tap(home.ok); Game.Run(0.2f); }));
 		Assert.True(garden == null && Garden.instance != null);
 	}
 
