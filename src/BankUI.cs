@@ -15,7 +15,7 @@ public class BankUI : MonoBehaviour {
 	public bool Open() {
 		if (this.bank == null) {
 			this.bank = PopUp.Box("BankTitle", 0.5f, -200f);
-			PopUp.Button(this.bank, "x.png", "x-depressed.png", 0.09f, 0.04f, 0.2f).onTouchUpInside += (GUIElement sender) => { Close(); };
+			PopUp.Button(this.bank, "x.png", "x-depressed.png", 0.47f, 0.13f).onTouchUpInside += (GUIElement sender) => { Close(); };
 		}
 		this.premiumBankIsOpen = true;
 		return true;

@@ -1,9 +1,19 @@
 using UnityEngine;
 using System.Collections;
+using System.Collections.Generic;
 
 public static class GUI {
 
 	static Hashtable strings;
+
+	// Placeholder sizes (fractions of the screen) of what others are laid out within; every other image is 0.2 x 0.1.
+	// The unit square anchors screen-wide layouts; a container holds a column of buttons (the settings list).
+	static readonly Dictionary<string, Vector2> sizes = new Dictionary<string, Vector2> {
+		{ "square.png", new Vector2(1, 1) },
+		{ "container", new Vector2(0.5f, 0.5f) },
+		{ "box-girl-blank.png", new Vector2(0.6f, 0.4f) },
+		{ "death-next-level-screen-blank.png", new Vector2(0.6f, 0.6f) },
+	};
 
 	public static GUIElement Create(string image, string pressedImage, float x = 0, float y = 0, float depth = 0) {
 		GUIElement element = Make(image, x, y, depth);
@@ -16,6 +26,7 @@ public static class GUI {
 		Hashtable data = LocalStringData(textOrKey);
 		GUIElement element = Make("text", x, y, depth);
 		element.text = data != null && data["text"] != null ? (string)data["text"] : textOrKey;
+		element.passthrough = true;
 		return element;
 	}
 
@@ -64,6 +75,11 @@ public static class GUI {
 		GameObject go = new GameObject(name);
 		go.transform.position = new Vector3(x, y, depth);
 		GUIElement element = go.AddComponent<GUIElement>();
+		Vector2 size;
+		if (sizes.TryGetValue(name, out size)) {
+			element.width = size.x;
+			element.height = size.y;
+		}
 		element.depth = depth;
 		element.SetPosition(x, y);
 		return element;

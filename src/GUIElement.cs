@@ -107,8 +107,19 @@ public class GUIElement : MonoBehaviour {
 		return System.Math.Abs(tap.x - c.x) * 2 <= this.fixedWidth * s && System.Math.Abs(tap.y - c.y) * 2 <= this.fixedHeight * s;
 	}
 
+	// A child's fixed position is a fraction of its parent's size: 0.5 is the parent's edge.
 	public Vector2 position {
-		get { return this.parent == null ? this.fixedPosition : this.parent.position + this.fixedPosition * this.parent.worldScale; }
+		get {
+			if (this.parent == null) {
+				return this.fixedPosition;
+			}
+			Vector2 size = this.parent.size;
+			return this.parent.position + new Vector2(this.fixedPosition.x * size.x, this.fixedPosition.y * size.y);
+		}
+	}
+
+	Vector2 size {
+		get { return new Vector2(this.fixedWidth, this.fixedHeight) * this.worldScale; }
 	}
 
 	float worldScale {
@@ -167,8 +178,8 @@ public class GUIElement : MonoBehaviour {
 			this.fixedPosition = screen;
 			return;
 		}
-		float s = this.parent.worldScale;
-		this.fixedPosition = s == 0 ? Vector2.zero : (screen - this.parent.position) * (1f / s);
+		Vector2 size = this.parent.size, offset = screen - this.parent.position;
+		this.fixedPosition = new Vector2(size.x == 0 ? 0 : offset.x / size.x, size.y == 0 ? 0 : offset.y / size.y);
 	}
 
 	public void SetWorldAnchor(GameObject target) {

@@ -71,8 +71,11 @@ public static class Game
         return condition();
     }
 
+    // A tap at the element's centre, which lies on the screen.
     public static void Tap(GUIElement element)
     {
+        Assert.InRange(element.position.x, 0f, 1f);
+        Assert.InRange(element.position.y, 0f, 1f);
         Engine.Tap(element.position.x, element.position.y);
         Run(0.1f);
     }
