@@ -86,7 +86,7 @@ public class Clock : MonoBehaviour
             //a proper synchronization can be measured.
             if (offsets.ContainsKey(fromID))
             {
-                if (newOffset == 0)
+                if (offsets[fromID] == 0)
                 {
                     offsets[fromID] = newOffset;
                     pings[fromID] = delay;

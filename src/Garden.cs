@@ -634,7 +634,7 @@ public class Garden : MonoBehaviour {
 					stealer.SetStolenItem (item);
 				}
 			}
-			if (stealer.HasStolenItem()) {
+			if (stealer != null && stealer.HasStolenItem()) {
 				CandyCave.PlayAudio (stealer.OnStealSound, stealer.GetPosition ());
 			}
         });

@@ -80,6 +80,13 @@ public class NetworkTests
             Assert.InRange(clock.GetAdjustedTimeForPeer(peer) - CandyCaveNet.GetMicroTime() / 1000, -0.5, 0.5);
             Assert.Equal(Math.Max(peer, Net.networkID), clock.GetHighestPeerID());
 
+            // A peer whose clock runs 5 s ahead is seen 5 s ahead from its first answer on.
+            double t = CandyCaveNet.GetMicroTime();
+            Caster.Publish(Net.EncodeMessage(new Map { { "g", "cc" }, { "!", CandyCave.version }, { "c", "clock" }, { "id", 7 }, { "mid", 1 }, { "t", t } }), true);
+            Caster.Publish(Net.EncodeMessage(new Map { { "g", "cc" }, { "!", CandyCave.version }, { "c", "ACKclock" }, { "id", 7 }, { "mid", 2 }, { "@", Net.networkID }, { "t", t }, { "o", t + 5000 } }), true);
+            Game.Run(0.5f, true);
+            Assert.InRange(clock.GetAdjustedTimeForPeer(7) - CandyCaveNet.GetMicroTime() / 1000, 4.9, 5.1);
+
             // A level load drops every subscription; the clock subscribes again and goes on measuring.
             Application.LoadLevel(1);
             Engine.Step(1 / 60f);

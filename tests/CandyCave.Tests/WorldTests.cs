@@ -256,11 +256,20 @@ public class WorldTests
             Assert.Empty(Actors<InventoryItemObject>().FindAll(i => i.ownerNetworkID == me));
             Send("stealresponse", steal);
             Assert.Single(Actors<InventoryItemObject>().FindAll(i => i.ownerNetworkID == me && i.itemID == "CO2"));
+
+            // An unknown ghost: the item lies on the ground too, and a message of the same frame is still handled.
+            steal["eid"] = "unknown";
+            int dropped = Actors<InventoryItemObject>().Count;
+            CandyCaveNet.instance.Publish("stealresponse", steal);
+            Send("drop", new Msg { { "item", "CO1" }, { "x", 2f }, { "y", 0f }, { "z", 2f }, { "d", new Msg() } });
+            Assert.Equal(2, Actors<InventoryItemObject>().FindAll(i => i.ownerNetworkID == me && i.itemID == "CO2").Count);
+            Assert.Equal(dropped + 2, Actors<InventoryItemObject>().Count);
         });
         foreach (string sound in new[] { "healSound", "freezeSound", "explosionSound", "burstSound", "GhostStealSound" })
         {
             Assert.Contains("audio: " + sound, log);
         }
+        Assert.DoesNotContain("Error", log);
     }
 
     [Fact]
