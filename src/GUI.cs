@@ -6,9 +6,11 @@ public static class GUI {
 
 	static Hashtable strings;
 
-	// Placeholder sizes (fractions of the screen) of what others are laid out within; every other image is 0.2 x 0.1.
-	// The unit square anchors screen-wide layouts; a container holds a column of buttons (the settings list).
+	// Placeholder sizes (fractions of the screen) of the dimmer and of what others are laid out within; every
+	// other image is 0.2 x 0.1. The unit square anchors screen-wide layouts; a container holds a column of
+	// buttons (the settings list).
 	static readonly Dictionary<string, Vector2> sizes = new Dictionary<string, Vector2> {
+		{ "dimmer", new Vector2(1, 1) },
 		{ "square.png", new Vector2(1, 1) },
 		{ "container", new Vector2(0.5f, 0.5f) },
 		{ "box-girl-blank.png", new Vector2(0.6f, 0.4f) },
@@ -45,7 +47,6 @@ public static class GUI {
 
 	public static GameObject CreateDimmer(float alpha) {
 		GUIElement element = Make("dimmer", 0.5f, 0.5f, 0);
-		element.width = element.height = 1;
 		element.passthrough = true;
 		element.SetColor(new Color32(0, 0, 0, 255), (byte)(Mathf.Clamp01(alpha) * 255 + 0.5f));
 		return element.gameObject;

@@ -102,9 +102,8 @@ public class GUIElement : MonoBehaviour {
 		if (this.hidden || this.passthrough || !this.gameObject.activeInHierarchy) {
 			return false;
 		}
-		float s = this.worldScale;
-		Vector2 c = this.position;
-		return System.Math.Abs(tap.x - c.x) * 2 <= this.fixedWidth * s && System.Math.Abs(tap.y - c.y) * 2 <= this.fixedHeight * s;
+		Vector2 c = this.position, size = this.size;
+		return System.Math.Abs(tap.x - c.x) * 2 <= size.x && System.Math.Abs(tap.y - c.y) * 2 <= size.y;
 	}
 
 	// A child's fixed position is a fraction of its parent's size: 0.5 is the parent's edge.
@@ -198,7 +197,7 @@ public class GUIElement : MonoBehaviour {
 		if (textWidth <= 0) {
 			return;
 		}
-		float room = container.fixedWidth * container.worldScale - padding / Screen.width;
+		float room = container.size.x - padding / Screen.width;
 		float fit = System.Math.Max(0f, System.Math.Min(maxScale, room / textWidth));
 		this.scale = grow ? fit : System.Math.Min(fit, this.scale);
 	}

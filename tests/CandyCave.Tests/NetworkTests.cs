@@ -21,9 +21,16 @@ public class NetworkTests
         return CandyCave.instance.players.Keys.FirstOrDefault(id => id != Net.networkID);
     }
 
-    static void Send(string game, int version, int mid)
+    // A message from a stand-in peer, id 7, with the given fields.
+    static void Send(string game, int version, int mid, string channel = "probe", Map fields = null)
     {
-        Caster.Publish(Net.EncodeMessage(new Map { { "g", game }, { "!", version }, { "c", "probe" }, { "id", 7 }, { "mid", mid } }), true);
+        Map message = fields ?? new Map();
+        message["g"] = game;
+        message["!"] = version;
+        message["c"] = channel;
+        message["id"] = 7;
+        message["mid"] = mid;
+        Caster.Publish(Net.EncodeMessage(message), true);
     }
 
     [Fact]
@@ -82,8 +89,8 @@ public class NetworkTests
 
             // A peer whose clock runs 5 s ahead is seen 5 s ahead from its first answer on.
             double t = CandyCaveNet.GetMicroTime();
-            Caster.Publish(Net.EncodeMessage(new Map { { "g", "cc" }, { "!", CandyCave.version }, { "c", "clock" }, { "id", 7 }, { "mid", 1 }, { "t", t } }), true);
-            Caster.Publish(Net.EncodeMessage(new Map { { "g", "cc" }, { "!", CandyCave.version }, { "c", "ACKclock" }, { "id", 7 }, { "mid", 2 }, { "@", Net.networkID }, { "t", t }, { "o", t + 5000 } }), true);
+            Send("cc", CandyCave.version, 1, "clock", new Map { { "t", t } });
+            Send("cc", CandyCave.version, 2, "ACKclock", new Map { { "@", Net.networkID }, { "t", t }, { "o", t + 5000 } });
             Game.Run(0.5f, true);
             Assert.InRange(clock.GetAdjustedTimeForPeer(7) - CandyCaveNet.GetMicroTime() / 1000, 4.9, 5.1);
 
