@@ -30,10 +30,10 @@ public static class Program
             switch (words[0])
             {
                 case "tap":
-                    if (words.Length == 3)
+                    float x, y;
+                    if (words.Length == 3 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
+                        && float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out y))
                     {
-                        float x = float.Parse(words[1], CultureInfo.InvariantCulture);
-                        float y = float.Parse(words[2], CultureInfo.InvariantCulture);
                         Engine.Post(delegate { Engine.Tap(x, y); });
                     }
                     break;

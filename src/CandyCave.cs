@@ -240,7 +240,7 @@ public class CandyCave : MonoBehaviour
     {
         if (name != null && GetSFXSetting())
         {
-            AudioSource.PlayClipAtPoint(AudioClip.Create(name, 44100, 1, 44100, false), position);
+            AudioSource.PlayClipAtPoint(Resources.Load(name, typeof(AudioClip)) as AudioClip, position);
         }
     }
 
@@ -265,6 +265,10 @@ public class CandyCave : MonoBehaviour
         if (on && MusicController.currentTrack != null)
         {
             MusicController.FadeMusicIn(MusicController.currentTrack);
+        }
+        else if (!on && MusicController.source != null)
+        {
+            MusicController.source.Stop();
         }
     }
 

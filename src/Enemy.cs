@@ -389,7 +389,9 @@ public class Enemy : Targetable {
 
     //dying
     protected virtual float OnDyingEnter(){ 
-        GameObject.Instantiate(this.OnDeathEffect, this.transform.position, this.body.transform.rotation);
+        if (this.OnDeathEffect != null){
+            GameObject.Instantiate(this.OnDeathEffect, this.transform.position, this.body.transform.rotation);
+        }
         if (this.willDrop){
             if (this.stats.isBoss){
                 Transform chestTransform = world.SpawnChest(this.transform.position, Quaternion.Euler(0.0F, -45.0F, 0.0F), "BigChest");
@@ -704,8 +706,10 @@ public class Enemy : Targetable {
             if (goodHeight && !badHeight){
                 RaycastHit nextPositionInfo = world.GetInfoAtPoint(point + Vector3.up);
                 if (nextPositionInfo.collider == null || nextPositionInfo.point.y > height + 0.5F || nextPositionInfo.point.y < height - 0.5F){
-                    ChangeState(State.idle);
-                    this.destination = this.transform.position;
+                    if (potentialTarget == null){
+                        ChangeState(State.idle);
+                        this.destination = this.transform.position;
+                    }
                     return false;
                 }
                 height = nextPositionInfo.point.y;

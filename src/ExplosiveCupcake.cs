@@ -27,7 +27,9 @@ public class ExplosiveCupcake : Enemy {
 
     //dying
     protected override float OnDyingEnter(){ 
-        GameObject.Instantiate(this.OnDeathEffect, this.transform.position, this.body.transform.rotation);
+        if (this.OnDeathEffect != null){
+            GameObject.Instantiate(this.OnDeathEffect, this.transform.position, this.body.transform.rotation);
+        }
         if (this.willDrop){
             world.Drop(this.GetPosition(), this.stats.drops);
         }

@@ -25,7 +25,7 @@ public class GUIElementEffects {
 		Vector3 pos = elem.fixedPosition;
 
 		elem.TransitionTo(duration/3, pos + new Vector3(0, offset, 0), -99999, Easing.Quintic.easeIn, (GUIElement self) => {
-			self.TransitionTo( duration/3, pos - new Vector3(0, -offset, 0), -99999, Easing.Quintic.easeIn, (GUIElement self2) => {
+			self.TransitionTo( duration/3, pos - new Vector3(0, offset, 0), -99999, Easing.Quintic.easeIn, (GUIElement self2) => {
 				self2.TransitionTo(duration/3, pos, -99999, Easing.Quintic.easeIn, (GUIElement self3) => {
 					if (onComplete != null) { onComplete(); }	
 				});
@@ -38,7 +38,7 @@ public class GUIElementEffects {
 		Vector3 pos = elem.fixedPosition;
 
 		 elem.TransitionTo(duration/3, pos + new Vector3(offset, 0, 0), -99999, Easing.Quintic.easeIn, (GUIElement self) => {
-			self.TransitionTo( duration/3, pos - new Vector3(-offset, 0, 0), -99999, Easing.Quintic.easeInOut, (GUIElement self2) => {
+			self.TransitionTo( duration/3, pos - new Vector3(offset, 0, 0), -99999, Easing.Quintic.easeInOut, (GUIElement self2) => {
 				self2.TransitionTo(duration/3, pos, -99999, Easing.Quintic.easeOut, (GUIElement self3) => {
 					if (onComplete != null) { onComplete(); }	
 				});

@@ -137,7 +137,7 @@ public class Garden : MonoBehaviour {
                     authUid = authority_pair.Value;
                 }
             }
-            if (levelAuth > 1 && authUid > -1 && lvl == levelAuth && fromuid == authUid)
+            if (levelAuth > -1 && authUid > -1 && lvl == levelAuth && fromuid == authUid)
             {
                 lastKnownWorldMessage = (Map) message;
                 lastKnownWorldLevel = levelAuth;
@@ -387,6 +387,11 @@ public class Garden : MonoBehaviour {
 					switch(type) {
 					case WeaponType.Staff:
 						// Bonus effects!
+						if (attackingPlayer == null) {
+							// Not known here yet: there is no position to sweep from, so only the target is hit.
+							enemy.TakeDamage (amount, attackingPlayer);
+							break;
+						}
 
 						float range = (float)message["range"];
 						Collider[] colliders = Physics.OverlapSphere (attackingPlayer.GetPosition (), range);
@@ -436,7 +441,7 @@ public class Garden : MonoBehaviour {
 							if (chanceRoll < chance) {
 								if (wandElement == ElementType.Frost) {
 									enemy.Stun (duration, attackingPlayer);
-									CandyCave.PlayAudio ("freezeSound", attackingPlayer.GetPosition ());
+									CandyCave.PlayAudio ("freezeSound", (attackingPlayer != null) ? attackingPlayer.GetPosition () : enemy.GetPosition ());
 								}
 							}
 						}
@@ -456,7 +461,7 @@ public class Garden : MonoBehaviour {
                             if (chanceRoll < chance) {
 								if (swordElement == ElementType.Frost) {
 									enemy.Stun (duration, attackingPlayer);
-									CandyCave.PlayAudio ("freezeSound", attackingPlayer.GetPosition ());
+									CandyCave.PlayAudio ("freezeSound", (attackingPlayer != null) ? attackingPlayer.GetPosition () : enemy.GetPosition ());
 								}
 							}
 						}

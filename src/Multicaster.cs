@@ -65,7 +65,7 @@ public class Multicaster : MonoBehaviour
 
             sendClient = new UdpClient(new IPEndPoint(localAddress, 0));
             sendClient.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, localAddress.GetAddressBytes());
-            sendClient.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0);
+            sendClient.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
             sendClient.MulticastLoopback = true;
 
             _ = ReceiveLoop(listenClient);

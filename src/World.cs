@@ -363,12 +363,12 @@ public class World : MonoBehaviour {
 	AnimationClip Clip(string name, float length) {
 		AnimationClip clip = new AnimationClip();
 		clip.name = name;
-		clip.length = length;
+		clip.SetCurve("", typeof(Transform), "localPosition.y", AnimationCurve.Linear(0, 0, length, 0));
 		return clip;
 	}
 
 	AudioClip Sound(string name) {
-		return AudioClip.Create(name, 1, 1, 44100, false);
+		return Resources.Load(name, typeof(AudioClip)) as AudioClip;
 	}
 
 	Vector3 Direction(float angle) {

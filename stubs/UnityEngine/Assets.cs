@@ -10,10 +10,27 @@ namespace UnityEngine
 
 	public enum TextAnchor { MiddleLeft, MiddleCenter, LowerLeft }
 
+	public sealed class AnimationCurve
+	{
+		internal float lastKeyTime;
+
+		public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+		{
+			return new AnimationCurve { lastKeyTime = Math.Max(timeStart, timeEnd) };
+		}
+	}
+
 	public sealed class AnimationClip : Object
 	{
-		public float length;
+		// As in Unity, read-only: a clip is as long as the last key of its curves.
+		public float length { get; private set; }
 		public WrapMode wrapMode;
+
+		// No poses are kept; a curve only lengthens the clip.
+		public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+		{
+			length = Math.Max(length, curve.lastKeyTime);
+		}
 	}
 
 	public sealed class AnimationState
@@ -75,18 +92,28 @@ namespace UnityEngine
 		public bool isPlaying => playing != null && (playing.wrapMode == WrapMode.Loop || Time.time - startedAt < playing.length);
 	}
 
-	public sealed class AudioClip : Object
-	{
-		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-		{
-			return new AudioClip { name = name };
-		}
-	}
+	public sealed class AudioClip : Object { }
 
 	public sealed class AudioSource : Behaviour
 	{
+		public AudioClip clip;
+		public bool loop;
+		public float volume = 1;
+		[NonSerialized] bool playing;
+
 		// No sound device: playing prints the clip's name.
 		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { Debug.Log("audio: " + clip.name); }
+
+		public void Play()
+		{
+			playing = true;
+			Debug.Log("audio: " + clip.name);
+		}
+
+		public void Stop() { playing = false; }
+
+		// There is no clip data to end, so a source plays until it is stopped.
+		public bool isPlaying => playing;
 	}
 
 	public sealed class TextAsset : Object
@@ -101,6 +128,12 @@ namespace UnityEngine
 		{
 			string file = Path.Combine(AppContext.BaseDirectory, "Resources", path + ".json");
 			return File.Exists(file) ? new TextAsset { name = Path.GetFileName(path), text = File.ReadAllText(file) } : null;
+		}
+
+		// The sounds are missing art: a clip is a blank placeholder of that name; anything else is Load(path).
+		public static Object Load(string path, Type systemTypeInstance)
+		{
+			return systemTypeInstance == typeof(AudioClip) ? new AudioClip { name = Path.GetFileName(path) } : Load(path);
 		}
 	}
 

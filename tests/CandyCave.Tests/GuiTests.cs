@@ -67,6 +67,15 @@ public class GuiTests
 		Assert.False(CandyCave.GetSFXSetting());
 		Game.Tap(sfx);
 		Assert.True(CandyCave.GetSFXSetting());
+		// The level's track loops; music off stops it, and on again it fades in from silence.
+		AudioSource track = MusicController.source;
+		Assert.True(track.isPlaying && track.loop && track.volume == 1 && track.clip.name == "inGameMusic");
+		Game.Tap(music);
+		Assert.False(track.isPlaying);
+		Game.Tap(music);
+		Assert.InRange(track.volume, 0.01f, 0.5f);
+		Game.Run(1);
+		Assert.Equal(1, track.volume);
 		Game.Tap(music);
 		Assert.False(CandyCave.GetMusicSetting());
 		int up = Time.frameCount + 2;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using MsgPack;
 using UnityEngine;
 using Xunit;
@@ -46,6 +47,9 @@ public class NetworkTests
             Net.Subscribe("presence", m => { if ((int)m["id"] != Net.networkID) mids.Add((int)m["mid"]); });
             Assert.True(Game.Until(() => mids.Count >= 4, 4, true));
             Assert.Equal(mids.Count, mids.Distinct().Count());
+            // The group's datagrams go one hop, so the LAN's other machines get them too.
+            UdpClient sender = (UdpClient)typeof(Multicaster).GetField("sendClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Caster);
+            Assert.Equal(1, (int)sender.Client.GetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive));
 
             // Our own message reaches our subscriber in LateUpdate, once; another game's or version's is ignored.
             List<int> got = new List<int>();
@@ -210,7 +214,9 @@ public class NetworkTests
             Net.Subscribe("disconnect", m => said = (int)m["mid"]);
             Assert.True(Game.Until(() => (peer = Peer()) != 0 && clock.GetDelayForPeer(peer) > 0, 6, true));
 
-            // Pausing says "disconnect", saves the message id and stops listening: our clock goes unanswered.
+            // A tap that is not numbers is passed over; pausing says "disconnect", saves the message id and stops
+            // listening: our clock goes unanswered.
+            host.Send("tap left up");
             host.Send("pause");
             string saved = Path.Combine(hostDir, "messageID.txt");
             Assert.True(Game.Until(() => said > 0 && said.ToString() == CandyCaveFile.LoadText(saved), 2, true));

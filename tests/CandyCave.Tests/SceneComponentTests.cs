@@ -20,7 +20,8 @@ public class SceneComponentTests
     static Animation Animated(GameObject go, float length, WrapMode mode)
     {
         Animation a = go.AddComponent<Animation>();
-        a.clip = new AnimationClip { name = go.name, length = length, wrapMode = mode };
+        a.clip = new AnimationClip { name = go.name, wrapMode = mode };
+        a.clip.SetCurve("", typeof(Transform), "localPosition.y", AnimationCurve.Linear(0, 0, length, 0));
         return a;
     }
 
