@@ -29,7 +29,7 @@ public class CandyCaveNet : MonoBehaviour
     private Dictionary<object, SubscriptionListener> subscriptionListeners;
     private List<Call> CallsToMake;
 
-    private int MAX_INT = 2147483647;
+    private int MAX_INT = int.MaxValue;
 
     private bool LAN = false;
 

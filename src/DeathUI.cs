@@ -51,7 +51,7 @@ public class DeathUI : MonoBehaviour {
 
 		baseImage = GUI.Create("death-next-level-screen-blank.png", "death-next-level-screen-blank.png", 0, 0, -10);
 		baseImage.SetPosition(0.5f, 3f);
-		baseImage.TransitionTo(0.4f, new Vector2(0.5f, 0.5f), -99999, Easing.Quintic.easeInOut);
+		baseImage.TransitionTo(0.4f, new Vector2(0.5f, 0.5f), GUIElement.NO_DEPTH_CHANGE, Easing.Quintic.easeInOut);
 
 		dimmer.transform.position = new Vector3(0, 0, baseImage.transform.position.z + 0.005f);
 

@@ -24,9 +24,9 @@ public class GUIElementEffects {
 	public static void BounceVertical(GUIElement elem, float offset, float duration = 0.4f, Action onComplete=null) {
 		Vector3 pos = elem.fixedPosition;
 
-		elem.TransitionTo(duration/3, pos + new Vector3(0, offset, 0), -99999, Easing.Quintic.easeIn, (GUIElement self) => {
-			self.TransitionTo( duration/3, pos - new Vector3(0, offset, 0), -99999, Easing.Quintic.easeIn, (GUIElement self2) => {
-				self2.TransitionTo(duration/3, pos, -99999, Easing.Quintic.easeIn, (GUIElement self3) => {
+		elem.TransitionTo(duration/3, pos + new Vector3(0, offset, 0), GUIElement.NO_DEPTH_CHANGE, Easing.Quintic.easeIn, (GUIElement self) => {
+			self.TransitionTo( duration/3, pos - new Vector3(0, offset, 0), GUIElement.NO_DEPTH_CHANGE, Easing.Quintic.easeIn, (GUIElement self2) => {
+				self2.TransitionTo(duration/3, pos, GUIElement.NO_DEPTH_CHANGE, Easing.Quintic.easeIn, (GUIElement self3) => {
 					if (onComplete != null) { onComplete(); }	
 				});
 			});
@@ -37,9 +37,9 @@ public class GUIElementEffects {
 	public static void BounceHorizontal(GUIElement elem, float offset, float duration = 0.4f, Action onComplete=null) {
 		Vector3 pos = elem.fixedPosition;
 
-		 elem.TransitionTo(duration/3, pos + new Vector3(offset, 0, 0), -99999, Easing.Quintic.easeIn, (GUIElement self) => {
-			self.TransitionTo( duration/3, pos - new Vector3(offset, 0, 0), -99999, Easing.Quintic.easeInOut, (GUIElement self2) => {
-				self2.TransitionTo(duration/3, pos, -99999, Easing.Quintic.easeOut, (GUIElement self3) => {
+		 elem.TransitionTo(duration/3, pos + new Vector3(offset, 0, 0), GUIElement.NO_DEPTH_CHANGE, Easing.Quintic.easeIn, (GUIElement self) => {
+			self.TransitionTo( duration/3, pos - new Vector3(offset, 0, 0), GUIElement.NO_DEPTH_CHANGE, Easing.Quintic.easeInOut, (GUIElement self2) => {
+				self2.TransitionTo(duration/3, pos, GUIElement.NO_DEPTH_CHANGE, Easing.Quintic.easeOut, (GUIElement self3) => {
 					if (onComplete != null) { onComplete(); }	
 				});
 			});
