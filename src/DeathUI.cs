@@ -45,7 +45,7 @@ public class DeathUI : MonoBehaviour {
 	
 	public void OnDeath() {
 		Color orange = new Color(0.89803f, 0.41568f, 0.0196f);
-		Color red = new Color(0.804f * 1, 0.188f * 1, 0.188f * 1f);
+		Color red = new Color(0.804f, 0.188f, 0.188f);
 
 		dimmer = GUI.CreateDimmer(0.0f);
 

@@ -83,7 +83,7 @@ public class DestructablePointer : MonoBehaviour
 					break;
 				}
 
-				float value    = Mathf.Clamp01((float)(1 + s));
+				float value    = Mathf.Clamp01(1 + s);
 				float scale    = Mathf.Lerp (0.7f, 0.9f, value);
 				segment.transform.localScale = new Vector3(scale, scale, scale + 0.0001f);
 				

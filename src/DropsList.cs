@@ -41,9 +41,7 @@ public class DropsList
     {
         DropsList.dropLists = new Dictionary<string, DropsList>();
 
-        Hashtable cd = null;
-        cd = JSON.JsonDecode((Resources.Load("chestDrops") as TextAsset).text) as Hashtable;
-        DropsList.LoadDropLists(cd);
+        DropsList.LoadDropLists(JSON.JsonDecode((Resources.Load("chestDrops") as TextAsset).text) as Hashtable);
 
         DropsList.loaded = true;
     }

@@ -119,9 +119,9 @@ public class Enemy : Targetable {
             data.Add("o", body.transform.rotation.eulerAngles.y);
         }
         if (this.currentTarget != null){
-            data.Add("t", (int)this.currentTarget.networkID);
+            data.Add("t", this.currentTarget.networkID);
         } else {
-            data.Add("t", (int)0);
+            data.Add("t", 0);
         }
 
         return data;
@@ -140,8 +140,7 @@ public class Enemy : Targetable {
         float dy = (float)data["w"];
         float dz = (float)data["e"];
         int t = (int)data["t"];
-        float stun = (float)data["f"];
-        stunLength = stun;
+        stunLength = (float)data["f"];
         this.health = health;
 
         if (t == 0){
@@ -551,7 +550,7 @@ public class Enemy : Targetable {
     }
 
     public bool Stun(float duration, Player attacker){
-        if ((int)this.state < (int)State.dying && this.state != State.stun) {
+        if (this.state < State.dying && this.state != State.stun) {
             this.stunLength = duration;
             if (this.currentTarget == null && attacker != null && !attacker.IsDead()){
                 this.currentTarget = attacker;
@@ -566,7 +565,7 @@ public class Enemy : Targetable {
     }
 
     public bool TakeDamage(float amount, Player attacker){
-        if ((int)this.state < (int)State.dying) {
+        if (this.state < State.dying) {
             this.health -= amount;
             RemoveStun();
             if (this.health <= 0){

@@ -116,7 +116,7 @@ public class Forge
     {
         for (int i = 0; i < MAX_FORGE; i++)
         {
-            if ((object)itemsBeingForged[i] == (object)task)
+            if (itemsBeingForged[i] == task)
             {
                 return i;
             }

@@ -1147,7 +1147,7 @@ public class Garden : MonoBehaviour {
         while (!saved && (seconds < seconds_to_wait || bankOpened)) {
            
             if (!bankOpened) {
-                counter.text = ((seconds_to_wait - seconds)) + "";
+                counter.text = (seconds_to_wait - seconds) + "";
                 seconds++;
             }
             else {
