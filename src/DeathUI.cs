@@ -24,7 +24,7 @@ public class DeathUI : MonoBehaviour {
 	public GUIElement count;
 	public GameObject dimmer;
 	
-	int anInt = 5;
+	int secondsLeft = 5;
 	public bool counting = true;
 
 	private GUIElement CreateTextWithUnderText(string text, float x, float y, float depth, Color color, Color underColor) {
@@ -123,8 +123,7 @@ public class DeathUI : MonoBehaviour {
 		enemiesKillString.FitTextInside(candyContainer, 0, 0.5f, true);
 		SetUnderText(enemiesKillString);
 
-		string candyCollectedWorld = CandyCave.candyEarnedThisRun + string.Empty;
-		candyCollectedSum = CreateTextWithUnderText(candyCollectedWorld, 0, 0, -2, Color.white, orange);
+		candyCollectedSum = CreateTextWithUnderText(CandyCave.candyEarnedThisRun + string.Empty, 0, 0, -2, Color.white, orange);
 		candyCollectedSum.SetParent(baseImage);
 		candyCollectedSum.scale = 0.85f;
 		candyCollectedSum.SetFixedPosition(0.24f, -0.1f);
@@ -132,8 +131,7 @@ public class DeathUI : MonoBehaviour {
 		candyCollectedSum.FitTextInside(valueContainer, 0, 0.5f, true);
 		SetUnderText(candyCollectedSum);
 		
-		string enemiesKilledWorld = CandyCave.enemiesDefeatedThisRun + string.Empty;
-		GUIElement enemiesKilledSum = CreateTextWithUnderText(enemiesKilledWorld, 0, 0, -2, Color.white, orange);
+		GUIElement enemiesKilledSum = CreateTextWithUnderText(CandyCave.enemiesDefeatedThisRun + string.Empty, 0, 0, -2, Color.white, orange);
 		enemiesKilledSum.SetParent(baseImage);
 		enemiesKilledSum.scale = 0.85f;
 		enemiesKilledSum.SetFixedPosition(0.24f, -0.23f);
@@ -165,9 +163,9 @@ public class DeathUI : MonoBehaviour {
 	public string counter()
 	{
 		string result = string.Empty;
-		if (this.anInt >= 1) {
-			result = this.anInt + string.Empty;
-			this.anInt--;
+		if (this.secondsLeft >= 1) {
+			result = this.secondsLeft + string.Empty;
+			this.secondsLeft--;
 			return result;
 		}
 		this.counting = false;

@@ -42,7 +42,7 @@ public class Enemy : Targetable {
     protected long target;
     protected float health = 1;
     protected long attackDelay;
-    protected float k;
+    protected float stepsPerSecond;
     protected float currentSpeed;
     protected Stats stats;
     protected string currentAnimation;
@@ -215,7 +215,7 @@ public class Enemy : Targetable {
         CCNet = CandyCaveNet.instance;
         world = CandyCave.GetWorld();
         this.steps = 0;
-        this.k = 1.0F / Time.fixedDeltaTime;
+        this.stepsPerSecond = 1.0F / Time.fixedDeltaTime;
         alive = true;
         this.hasAuthority = true;
         this.synced = false;
@@ -448,7 +448,7 @@ public class Enemy : Targetable {
     public void TakeAction(int index){
         float actionResult = this.actions[index].Invoke();
         if (actionResult >= 0){
-            this.target = this.steps + 1 + (long)(actionResult * this.k);
+            this.target = this.steps + 1 + (long)(actionResult * this.stepsPerSecond);
         }
     }
 
@@ -484,7 +484,7 @@ public class Enemy : Targetable {
     }
 
     protected virtual long AttackDelay(){
-        return (long)(2.0F * k);
+        return (long)(2.0F * stepsPerSecond);
     }
 
     public override bool IsDead(){

@@ -84,21 +84,21 @@ public class Garden : MonoBehaviour {
         CCNet.Subscribe("presence", delegate (Dictionary<string, object> message) {
             // Check seeds. Seed 0 is reserved for "UNKNOWN" seed...
 
-            int plusr = (int) message["id"];
+            int fromuid = (int) message["id"];
 			int pseed = (int) message["seed"];
             int incomingAuth = (int) message["localAuthority"];
-            int hugLevel = (int)message["level"];
-			if(plusr != me && !authorityFound) {
+            int fromLvl = (int)message["level"];
+			if(fromuid != me && !authorityFound) {
                     int pAuthority = (int) message["authority"];
 					if(pAuthority == 0 || pAuthority == me) {
-						if(plusr >= highestAuthority && pseed != 0) {
-							highestAuthority = plusr;
+						if(fromuid >= highestAuthority && pseed != 0) {
+							highestAuthority = fromuid;
 							seed = pseed;
 							CandyCave.Log("new highestAuthority");
 							CandyCave.Log(seed);
 						}
 					}
-					else if (pAuthority == plusr) {
+					else if (pAuthority == fromuid) {
 						highestAuthority = pAuthority;
 						authorityFound = true;
 						seed = pseed;
@@ -106,19 +106,19 @@ public class Garden : MonoBehaviour {
 					}
 			}
 
-			if(plusr != me) {
-                int existingAuth = GetLevelAuthority(hugLevel);
+			if(fromuid != me) {
+                int existingAuth = GetLevelAuthority(fromLvl);
                 if (incomingAuth != existingAuth && existingAuth < incomingAuth)
                 {
-                    CandyCave.Log("Local auth for level:" + hugLevel + " is:" + incomingAuth);
-                    SetLocalAuthority(hugLevel, incomingAuth);
+                    CandyCave.Log("Local auth for level:" + fromLvl + " is:" + incomingAuth);
+                    SetLocalAuthority(fromLvl, incomingAuth);
                 }
 			}
 				
-			if (!PlayerJumpPositions.ContainsKey(plusr)) {
-				PlayerJumpPositions.Add (plusr, new Vector3 ((float)message ["x"], (float)message ["y"], (float)message ["z"]));
+			if (!PlayerJumpPositions.ContainsKey(fromuid)) {
+				PlayerJumpPositions.Add (fromuid, new Vector3 ((float)message ["x"], (float)message ["y"], (float)message ["z"]));
 			} else {
-				PlayerJumpPositions [plusr] = new Vector3 ((float)message ["x"], (float)message ["y"], (float)message ["z"]);
+				PlayerJumpPositions [fromuid] = new Vector3 ((float)message ["x"], (float)message ["y"], (float)message ["z"]);
 			}
             
         });
