@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Issue 3: the forge, the chest drop lists, the recipe coverage check, settings and wallet.
+// The forge, the chest drop lists, the recipe coverage check, settings and wallet.
 public class CoreTests
 {
     static GUIElement Shown(string text)

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// Issue 6: the GUI: the loader's bar, the top menu, the home button, the death flow and the effects.
+// The GUI: the loader's bar, the top menu, the home button, the death flow and the effects.
 public class GuiTests
 {
 	class LateProbe : MonoBehaviour

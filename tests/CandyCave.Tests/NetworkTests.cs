@@ -10,7 +10,7 @@ using MsgPack;
 using UnityEngine;
 using Xunit;
 
-// Issue 4: networking, each job run with a second instance (HostProcess) on this machine.
+// Networking, each test run with a second instance (HostProcess) on this machine.
 public class NetworkTests
 {
     static CandyCaveNet Net { get { return CandyCaveNet.instance; } }

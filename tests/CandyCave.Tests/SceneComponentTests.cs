@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
-// Issue 7: scene components CombineChildren, DestructablePointer and FrameRate.
+// Scene components CombineChildren, DestructablePointer and FrameRate.
 public class SceneComponentTests
 {
     static GameObject Child(GameObject parent, string name, Vector3 position, params Vector3[] vertices)

@@ -6,7 +6,7 @@ using System.Threading;
 using UnityEngine;
 using Xunit;
 
-// Issue 5: the session of two instances, level up and portal, leaving.
+// The session of two instances, level up and portal, leaving.
 public class SessionTests
 {
     static Dictionary<object, SubscriptionListener> Listeners()

@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-// Issue 2: starting the game from scene 0.
+// Starting the game from scene 0.
 public class StartTests
 {
     [Fact]

@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using Msg = System.Collections.Generic.Dictionary<string, object>;
 
-// Issue 5: the level's actors (enemies, candy, gates) and Garden's handlers, on the local authority.
+// The level's actors (enemies, candy, gates) and Garden's handlers, on the local authority.
 public class WorldTests
 {
     static List<T> Actors<T>() where T : class
