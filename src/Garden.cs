@@ -937,7 +937,7 @@ public class Garden : MonoBehaviour {
             if(isAuthority) {
                 isAuthority = false;
                 authority = 0;
-                SetLocalAuthority(world.level, 0);
+                SetLocalAuthority(world.level, LAUTH_NOAUTH);
             }
 
             CCNet.Publish("disconnect", new Map{{ "authority", 0 }}, false);
@@ -977,7 +977,7 @@ public class Garden : MonoBehaviour {
         }
         else {
             genericPresence.Add("level", 0);
-            genericPresence.Add("localAuthority", 0);
+            genericPresence.Add("localAuthority", LAUTH_NOAUTH);
         }
 
         CCNet.Publish("presence", genericPresence, true);
@@ -1009,7 +1009,7 @@ public class Garden : MonoBehaviour {
 		isLocalAuthority = false;
 		timeSinceLocalAuthority = 0f;
 
-		if (GetLevelAuthority(world.level + 1) == 0) {
+		if (GetLevelAuthority(world.level + 1) == LAUTH_NOAUTH) {
 			CandyCave.Log ("Setting self as local authority for level:" + (world.level + 1));
 			SetLocalAuthority (world.level + 1, CCNet.networkID);
 			isLocalAuthority = true;
@@ -1034,7 +1034,7 @@ public class Garden : MonoBehaviour {
 		int thisLevel = world.level;
 		int maxLevel = 0;
         foreach(KeyValuePair<int,int> k_v in localAuthorities){
-			if(k_v.Value>0 && k_v.Key> thisLevel && k_v.Key > maxLevel) {
+			if(k_v.Value>LAUTH_NOAUTH && k_v.Key> thisLevel && k_v.Key > maxLevel) {
 				maxLevel = k_v.Key;
 			}
 		}
@@ -1049,7 +1049,7 @@ public class Garden : MonoBehaviour {
 		int thisLevel = world.level;
 		int maxLevel = 0;
         foreach (KeyValuePair<int,int> k_v in localAuthorities) {
-			if(k_v.Value>0 && k_v.Key> thisLevel && k_v.Key> maxLevel) {
+			if(k_v.Value>LAUTH_NOAUTH && k_v.Key> thisLevel && k_v.Key> maxLevel) {
 				maxLevel = k_v.Key;
 			}
 		}
